@@ -4,12 +4,15 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Forms = System.Windows.Forms;
+using Microsoft.Win32;
 using System.Security.Cryptography;
 using MimeKit;
 
@@ -38,6 +41,10 @@ namespace emlCheckW
 
         // 検索ウィンドウの「フォルダを開く」で選ばれたメール
         internal Mail fwOpenFolderTarget;
+
+        // 組み込みビューワのフォント (プログラムの実行中だけ保持)
+        FontFamily viewerFontFamily = SystemFonts.MessageFontFamily;
+        double viewerFontSize = SystemFonts.MessageFontSize;
 
         #endregion
 
@@ -433,34 +440,238 @@ namespace emlCheckW
 
         #region 組み込みビューワ
 
+        // 組み込みビューワの各欄にメールを表示 (emlがnullなら各欄を空に)
         internal void fillBuiltInViewerElements(Window win, Mail eml, out MimeMessage message)
         {
+            TextBox viewerFrom = win.FindName("viewerFrom") as TextBox;
+            TextBox viewerTo = win.FindName("viewerTo") as TextBox;
+            TextBox viewerSubject = win.FindName("viewerSubject") as TextBox;
+            TextBox viewerDate = win.FindName("viewerDate") as TextBox;
+            TextBox viewerTB = win.FindName("viewerTB") as TextBox;
+            WebBrowser viewerWB = win.FindName("viewerWB") as WebBrowser;
+            TextBlock viewerAttachTB = win.FindName("viewerAttachTB") as TextBlock;
+
             message = null;
+            if (eml != null)
+            {
+                // emlファイルをMimeMessageで読み込み
+                try
+                {
+                    message = MimeMessage.Load(eml.fullFileName);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(win,
+                        "emlファイルの読み込みに失敗しました。" + "\r\n\r\n" + ex.Message,
+                        "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
+
+            viewerAttachTB.Inlines.Clear();
+            viewerAttachTB.ContextMenu = null;
+
+            // メッセージ欄を空に
+            if (message == null)
+            {
+                viewerFrom.Text = "";
+                viewerTo.Text = "";
+                viewerSubject.Text = "";
+                viewerDate.Text = "";
+                viewerTB.Text = "";
+                viewerWB.Navigate("about:blank");
+                return;
+            }
+
+            viewerFrom.Text = message.From.ToString();
+            viewerTo.Text = message.To.ToString();
+            viewerSubject.Text = message.Subject;
+            viewerDate.Text = message.Date.LocalDateTime.ToString("yyyy/MM/dd HH:mm:ss");
+            viewerTB.Text = message.TextBody;
+            // NavigateToStringはUTF-8で渡すので、先頭のBOMでそれを伝える (メールのcharset指定より優先される)
+            if (message.HtmlBody == null)
+            {
+                viewerWB.Navigate("about:blank");
+            }
+            else
+            {
+                viewerWB.NavigateToString("\uFEFF" + message.HtmlBody);
+            }
+
+            // テキストがあればテキスト、無ければHTMLを表示
+            (win.FindName("viewerRBText") as RadioButton).IsChecked = (message.TextBody != null);
+            (win.FindName("viewerRBHtml") as RadioButton).IsChecked = (message.TextBody == null);
+            viewerRBProc(win);
+            viewerTB.FontFamily = viewerFontFamily;
+            viewerTB.FontSize = viewerFontSize;
+
+            // 添付ファイル名を並べて、クリックで開き、コンテキストメニューで開く・保存
+            MouseButtonEventHandler clickHandler;
+            ContextMenuEventHandler openingHandler;
+            ContextMenu attachFileContextMenu;
+            if (win is FindWindow)
+            {
+                clickHandler = (win as FindWindow).l_MouseLeftButtonDown;
+                openingHandler = (win as FindWindow).l_ContextMenuOpening;
+                attachFileContextMenu = (win as FindWindow).attachFileContextMenu;
+            }
+            else
+            {
+                clickHandler = (win as BuiltInViewerWindow).l_MouseLeftButtonDown;
+                openingHandler = (win as BuiltInViewerWindow).l_ContextMenuOpening;
+                attachFileContextMenu = (win as BuiltInViewerWindow).attachFileContextMenu;
+            }
+            foreach (MimeEntity attach in message.Attachments)
+            {
+                if (viewerAttachTB.Inlines.Count > 0)
+                {
+                    viewerAttachTB.Inlines.Add("  ");
+                }
+                Run run = new Run(GetAttachFileName(attach));
+                run.MouseLeftButtonDown += clickHandler;
+                run.ContextMenuOpening += openingHandler;
+                viewerAttachTB.Inlines.Add(run);
+            }
+            if (viewerAttachTB.Inlines.Count > 0)
+            {
+                viewerAttachTB.ContextMenu = attachFileContextMenu;
+            }
         }
 
+        // ラジオボタンに合わせて、テキストかHTMLを表示
         internal void viewerRBProc(Window win)
         {
+            bool isText = ((win.FindName("viewerRBText") as RadioButton).IsChecked == true);
+            (win.FindName("viewerTBBorder") as Border).Visibility = isText ? Visibility.Visible : Visibility.Collapsed;
+            (win.FindName("viewerWBBorder") as Border).Visibility = isText ? Visibility.Collapsed : Visibility.Visible;
         }
 
+        // コンテキストメニューを開いた添付ファイルの名前
         internal string l_ContextMenuOpeningGetAttachFileName(object sender, ContextMenuEventArgs e)
         {
-            return "";
+            return (sender as Run).Text;
         }
 
+        #region 添付ファイル
+
+        // 添付ファイルの名前
+        private string GetAttachFileName(MimeEntity attach)
+        {
+            return attach.ContentDisposition?.FileName ?? attach.ContentType.Name ?? "添付ファイル";
+        }
+
+        // 名前が一致する添付ファイル (無ければnull)
+        private MimeEntity GetAttachFile(MimeMessage message, string fileName)
+        {
+            if (message == null) { return null; }
+
+            return message.Attachments.FirstOrDefault(attach => GetAttachFileName(attach) == fileName);
+        }
+
+        // 添付ファイルをデコードしてフォルダに書き込み (書き込んだファイル、失敗したらnull)
+        private string SaveAttachFileProc(MimeEntity attach, string folder, string fileName)
+        {
+            try
+            {
+                string path = Path.Combine(folder, fileName);
+                using (FileStream fs = File.Create(path))
+                {
+                    if (attach is MessagePart)
+                    {
+                        (attach as MessagePart).Message.WriteTo(fs);
+                    }
+                    else
+                    {
+                        (attach as MimePart).Content.DecodeTo(fs);
+                    }
+                }
+                return path;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("添付ファイルを保存できませんでした。" + "\r\n\r\n" + ex.Message,
+                    "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return null;
+            }
+        }
+
+        // 添付ファイルを一時フォルダに保存して、既定のプログラムで開く
         internal void attachFileOpenProc(Mail eml, MimeMessage message, string fileName)
         {
+            MimeEntity attach = GetAttachFile(message, fileName);
+            if (attach == null) { return; }
+
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            string path = SaveAttachFileProc(attach, folder, fileName);
+            if (path == null) { return; }
+
+            try
+            {
+                Process.Start(path);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("添付ファイルを開けませんでした。" + "\r\n\r\n" + ex.Message,
+                    "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
+        // 添付ファイルに名前を付けて保存
         internal void attachFileSaveProc(Mail eml, MimeMessage message, string fileName)
         {
+            MimeEntity attach = GetAttachFile(message, fileName);
+            if (attach == null) { return; }
+
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.InitialDirectory = eml.fullFolderName;
+            saveFileDialog.FileName = fileName;
+            if (saveFileDialog.ShowDialog() == true)
+            {
+                SaveAttachFileProc(attach, Path.GetDirectoryName(saveFileDialog.FileName), Path.GetFileName(saveFileDialog.FileName));
+            }
         }
 
+        // 全ての添付ファイルを選んだフォルダに保存
         internal void attachFileSaveAllProc(Mail eml, MimeMessage message, string attachText)
         {
+            if (message == null || attachText == "") { return; }
+
+            Forms.FolderBrowserDialog fd = new Forms.FolderBrowserDialog();
+            fd.Description = "添付ファイルを保存するフォルダを選択して下さい。";
+            fd.SelectedPath = eml.fullFolderName;
+            if (fd.ShowDialog() != Forms.DialogResult.OK) { return; }
+
+            foreach (MimeEntity attach in message.Attachments)
+            {
+                if (SaveAttachFileProc(attach, fd.SelectedPath, GetAttachFileName(attach)) == null) { return; }
+            }
         }
 
+        #endregion
+
+        // 組み込みビューワのフォント変更
         internal void mFontBV_Click(object sender, RoutedEventArgs e)
         {
+            Forms.FontDialog fd = new Forms.FontDialog();
+            // WPFの単位(1/96インチ)とポイント(1/72インチ)の変換
+            fd.Font = new System.Drawing.Font(viewerFontFamily.Source, (float)(viewerFontSize * 72 / 96));
+            if (fd.ShowDialog() != Forms.DialogResult.OK) { return; }
+
+            viewerFontFamily = new FontFamily(fd.Font.Name);
+            viewerFontSize = fd.Font.SizeInPoints * 96 / 72;
+
+            // 検索ウィンドウと、開いている全ての組み込みビューワに反映
+            List<Window> wins = Application.Current.Windows.OfType<BuiltInViewerWindow>().ToList<Window>();
+            if (fw != null)
+            {
+                wins.Add(fw);
+            }
+            foreach (Window win in wins)
+            {
+                TextBox viewerTB = win.FindName("viewerTB") as TextBox;
+                viewerTB.FontFamily = viewerFontFamily;
+                viewerTB.FontSize = viewerFontSize;
+            }
         }
 
         #endregion
