@@ -13,6 +13,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;
+using Microsoft.VisualBasic.FileIO;
 using System.Security.Cryptography;
 using MimeKit;
 
@@ -96,6 +97,7 @@ namespace emlCheckW
             if (fwOpenFolderTarget != null)
             {
                 mwTBTarget.Text = fwOpenFolderTarget.fullFolderName;
+                labelStatus.Content = "";
                 ListProc(mwlistView1, mwTBTarget.Text);
                 int index = GetIndexOfMail(mwlistView1, fwOpenFolderTarget);
                 if (index != -1)
@@ -193,6 +195,7 @@ namespace emlCheckW
 
         private void bList_Click(object sender, RoutedEventArgs e)
         { // リスト表示
+            labelStatus.Content = "";
             ListProc(mwlistView1, mwTBTarget.Text);
         }
 
@@ -678,16 +681,144 @@ namespace emlCheckW
 
         #region 削除・重複一覧
 
+        // ウィンドウのリストビューとメール一覧 (検索ウィンドウかメインウィンドウ)
+        private void GetListProc(Window win, out ListView listView, out ObservableCollection<Mail> mails)
+        {
+            if (win is FindWindow)
+            {
+                listView = (win as FindWindow).fwlistView1;
+                mails = (win as FindWindow).fwMails;
+            }
+            else
+            {
+                listView = mwlistView1;
+                mails = mwMails;
+            }
+        }
+
+        // 選択したメールをごみ箱へ
         internal void DeleteMailProc(Window win)
         {
+            ListView listView;
+            ObservableCollection<Mail> mails;
+            GetListProc(win, out listView, out mails);
+
+            // 削除確認 (「削除時に確認する」を外したら、以後は確認しない)
+            if (!noConfirmToDelete)
+            {
+                ConfirmWindow cw = new ConfirmWindow();
+                cw.Owner = win;
+                bool? result = cw.ShowDialog();
+                if (cw.ckConfirmToDelete.IsChecked == false)
+                {
+                    noConfirmToDelete = true;
+                }
+                if (result != true) { return; }
+            }
+
+            foreach (Mail eml in listView.SelectedItems.Cast<Mail>().ToList())
+            {
+                try
+                {
+                    FileSystem.DeleteFile(eml.fullFileName, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(win, "メールを削除できませんでした。" + "\r\n\r\n" + eml.fullFileName + "\r\n" + ex.Message,
+                        "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    continue;
+                }
+                mails.Remove(eml);
+
+                // 検索ウィンドウで削除したら、メインウィンドウのリストからも
+                if (listView != mwlistView1)
+                {
+                    int index = GetIndexOfMail(mwlistView1, eml);
+                    if (index != -1)
+                    {
+                        mwMails.Remove(mwlistView1.Items[index] as Mail);
+                    }
+                }
+            }
         }
 
+        // 選択したメールの添付ファイルを削除
         internal void DeleteAttachProc(Window win)
         {
+            ListView listView;
+            ObservableCollection<Mail> mails;
+            GetListProc(win, out listView, out mails);
+
+            List<Mail> targets = listView.SelectedItems.Cast<Mail>().Where(eml => eml.listIsAttached).ToList();
+            if (targets.Count == 0) { return; }
+
+            // 削除確認
+            if (MessageBox.Show(win, "選択したメールの添付ファイルを削除しますか？", "emlCheckW - 削除の確認", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            MD5 md5 = MD5.Create();
+            foreach (Mail eml in targets)
+            {
+                try
+                {
+                    MimeMessage message = MimeMessage.Load(eml.fullFileName);
+                    if (message.Body is Multipart)
+                    {
+                        RemoveAttachProc(message.Body as Multipart);
+                    }
+                    message.WriteTo(eml.fullFileName);
+
+                    // 書き直したファイルの情報
+                    FileInfo fi = new FileInfo(eml.fullFileName);
+                    eml.fileLastWriteTime = fi.LastWriteTime;
+                    eml.fileSize = fi.Length;
+                    extract_emlInfo(eml, message, md5);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(win, "添付ファイルを削除できませんでした。" + "\r\n\r\n" + eml.fullFileName + "\r\n" + ex.Message,
+                        "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+            md5.Clear();
+
+            // リストの表示を更新
+            listView.Items.Refresh();
         }
 
+        // マルチパートから添付ファイルを取り除く
+        private void RemoveAttachProc(Multipart multipart)
+        {
+            for (int i = multipart.Count - 1; i >= 0; i--)
+            {
+                if (multipart[i] is Multipart)
+                {
+                    RemoveAttachProc(multipart[i] as Multipart);
+                }
+                else if (multipart[i].IsAttachment)
+                {
+                    multipart.RemoveAt(i);
+                }
+            }
+        }
+
+        // 同じ内容のファイルだけを残して、md5hash順に並べる
         internal void ShowDupMailProc(ListView listView, ObservableCollection<Mail> mails, Label status)
         {
+            HashSet<string> dupHashes = new HashSet<string>(mails.GroupBy(eml => eml.md5hash).Where(g => g.Count() > 1).Select(g => g.Key));
+            for (int i = mails.Count - 1; i >= 0; i--)
+            {
+                if (!dupHashes.Contains(mails[i].md5hash))
+                {
+                    mails.RemoveAt(i);
+                }
+            }
+
+            SortProc(listView, "md5hash", ListSortDirection.Ascending);
+
+            status.Content = string.Format("ファイル内容の重複一覧 ({0:N0} ファイル)", mails.Count);
         }
 
         #endregion
