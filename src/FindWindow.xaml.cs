@@ -526,7 +526,8 @@ namespace emlCheckW
         /// <summary>
         /// Runs one full search over the target folder. Paths of three characters or fewer, such as
         /// "C:\", are taken as a drive root, so a drive that is not ready is reported here and the
-        /// search stops before it starts.
+        /// search stops before it starts. A short text that is no drive name, such as an empty box,
+        /// goes on to read_eml, which reports that the folder can't be read.
         /// </summary>
         private void StartFindProc()
         {
@@ -534,10 +535,16 @@ namespace emlCheckW
             // ドライブの検索で、ドライブの準備ができていなかった時の処理
             if (fwTBTarget.Text.Length <= 3)
             { // 短いテキストは、ドライブ名とみなす
-                if (new System.IO.DriveInfo(fwTBTarget.Text).IsReady == false)
-                { // ドライブの準備ができていなければ終わり
-                    MessageBox.Show(App.mw.fw, "ドライブの準備ができていません。", "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
+                try
+                {
+                    if (new System.IO.DriveInfo(fwTBTarget.Text).IsReady == false)
+                    { // ドライブの準備ができていなければ終わり
+                        MessageBox.Show(App.mw.fw, "ドライブの準備ができていません。", "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                }
+                catch (ArgumentException)
+                { // ドライブ名でなければ (空欄など)、フォルダとして読み込み処理に任せ、その失敗はそこで表示する
                 }
             }
 
@@ -584,13 +591,14 @@ namespace emlCheckW
                 DoEvents();
 
                 // emlファイルの一覧
-                System.IO.DirectoryInfo dirInfo = new DirectoryInfo(emlPath);
+                System.IO.DirectoryInfo dirInfo;
                 IEnumerable<FileInfo> fileInfos = null;
 
                 // ファイル数
                 int targets = 0;
                 try
                 {
+                    dirInfo = new DirectoryInfo(emlPath);
                     if (fwCKSearchSubfolder.IsChecked == true)
                     {
                         fileInfos = dirInfo.EnumerateFiles("*.eml", SearchOption.AllDirectories);
@@ -646,23 +654,33 @@ namespace emlCheckW
                 // emlファイル群をListに登録
                 foreach (FileInfo fi in fileInfos)
                 {
-                    // emlファイルをMimeMessageで読み込み
-                    MimeMessage message = MimeMessage.Load(fi.FullName);
-
-                    // リストビューにメールアイテムを追加
-                    Mail eml = new Mail();
-                    eml.fullFileName = fi.FullName;             // フルファイル名
-                    eml.fullFolderName = Path.GetDirectoryName(fi.FullName); // 親フォルダ
-                    eml.fileLastWriteTime = fi.LastWriteTime;      // ファイル更新日時
-                    eml.fileSize = fi.Length;                      // ファイルサイズ
-
-                    // 選択されたemlファイルからそのリスト操作に必要な情報を取得
-                    App.mw.extract_emlInfo(eml, message, md5);
-
-                    // 検索条件にマッチするか確認して、リストviewに登録
-                    if (IsConditionMatch(eml, message))
+                    // 読めないファイル (使用中・検索中に削除など) は表示して除外し、次のファイルへ
+                    try
                     {
-                        fwMails.Add(eml);
+                        // emlファイルをMimeMessageで読み込み
+                        MimeMessage message = MimeMessage.Load(fi.FullName);
+
+                        // リストビューにメールアイテムを追加
+                        Mail eml = new Mail();
+                        eml.fullFileName = fi.FullName;             // フルファイル名
+                        eml.fullFolderName = Path.GetDirectoryName(fi.FullName); // 親フォルダ
+                        eml.fileLastWriteTime = fi.LastWriteTime;      // ファイル更新日時
+                        eml.fileSize = fi.Length;                      // ファイルサイズ
+
+                        // 選択されたemlファイルからそのリスト操作に必要な情報を取得
+                        App.mw.extract_emlInfo(eml, message, md5);
+
+                        // 検索条件にマッチするか確認して、リストviewに登録
+                        if (IsConditionMatch(eml, message))
+                        {
+                            fwMails.Add(eml);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(App.mw.fw,
+                            "emlファイルの読み込みに失敗しました。" + "\r\n\r\n" + fi.FullName + "\r\n" + ex.Message,
+                            "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
 
                     // プログレスバー更新
@@ -861,13 +879,14 @@ namespace emlCheckW
         {
 
             // 日付をチェックする。
-            if ((bool)fwDateFromCB.IsChecked)
+            // A ticked end with no date picked sets no limit.
+            if ((bool)fwDateFromCB.IsChecked && fwDateFrom.SelectedDate.HasValue)
             {
                 // Both date ends compare local calendar dates only, so both the From and To days
                 // are included in full whatever the time of day.
                 if (eml.headerDate.LocalDateTime.Date < fwDateFrom.SelectedDate.Value.Date) { return false; }
             }
-            if ((bool)fwDateToCB.IsChecked)
+            if ((bool)fwDateToCB.IsChecked && fwDateTo.SelectedDate.HasValue)
             {
                 if (fwDateTo.SelectedDate.Value.Date < eml.headerDate.LocalDateTime.Date) { return false; }
             }

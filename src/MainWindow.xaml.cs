@@ -250,7 +250,17 @@ namespace emlCheckW
                 eml.fullFolderName = Path.GetDirectoryName(fi.FullName); // 親フォルダ
                 eml.fileLastWriteTime = fi.LastWriteTime;      // ファイル更新日時
                 eml.fileSize = fi.Length;                      // ファイルサイズ
-                extract_emlInfo(eml, MimeMessage.Load(fi.FullName), md5);
+                try
+                {
+                    extract_emlInfo(eml, MimeMessage.Load(fi.FullName), md5);
+                }
+                catch (Exception ex)
+                { // 読めないファイル (使用中など) は表示して除外し、次のファイルへ
+                    MessageBox.Show(Window.GetWindow(listView),
+                        "emlファイルの読み込みに失敗しました。" + "\r\n\r\n" + fi.FullName + "\r\n" + ex.Message,
+                        "emlCheckW - エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    continue;
+                }
                 mails.Add(eml);
             }
             md5.Clear();
