@@ -82,7 +82,7 @@ namespace emlCheckW
         {
             // Only a Run has Text, so the click source must be the Run that holds the attachment
             // name.
-            string curText = ((e as MouseButtonEventArgs).Source as Run).Text;
+            string curText = (e.Source as Run).Text;
             App.mw.attachFileOpenProc(vEml, viewerMessage, curText);
         }
 

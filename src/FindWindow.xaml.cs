@@ -339,10 +339,9 @@ namespace emlCheckW
                     GridBuiltInViewer.Visibility = Visibility.Visible; // 下ビューワをビジブル
 
                     // 組み込みビューワウィンドウ内emlファイルを表示
-                    SelectionChangedEventArgs evt = null;
                     // Fills the viewer straight away for the current selection. The null args are
                     // not read by the handler.
-                    fwlistView1_SelectionChanged(fwlistView1, evt);
+                    fwlistView1_SelectionChanged(fwlistView1, null);
                 }
             }
             else
@@ -730,8 +729,7 @@ namespace emlCheckW
             }
 
             // 文字列を配列に変換（前後に含まれた空白文字を削除）
-            ArrayList al = new ArrayList();
-            al = FieldToArrayList(source);
+            ArrayList al = FieldToArrayList(source);
 
             // Terms and operators alternate: even positions in fList hold search words and odd
             // positions hold AND/OR. The counter i moves on only when a token is used, so a word
@@ -1431,7 +1429,7 @@ namespace emlCheckW
         private void fwlistView1_SelectionChanged(object sender, SelectionChangedEventArgs evt)
         {
 
-            if (!(bool)mShowBuiltInViewer.IsChecked) { return; } // 組込みビューワ表示いいえ
+            if (!mShowBuiltInViewer.IsChecked) { return; } // 組込みビューワ表示いいえ
 
             // With no valid Mail selected, the viewer is cleared and viewerMessage is reset
             // through the out parameter.
@@ -1468,7 +1466,7 @@ namespace emlCheckW
         {
 
             // 名前を取得します
-            string fileName = ((e as MouseButtonEventArgs).Source as Run).Text;
+            string fileName = (e.Source as Run).Text;
             // Opens the attachment whose name is the clicked Run's text, taken from the mail shown
             // in the viewer.
             App.mw.attachFileOpenProc(viewerEml, viewerMessage, fileName);
